@@ -70,7 +70,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
     {
       switch ( cryoParameters.LamellaStatus ) 
       {
-        case ELamellaStatus.Unknown:
+        case ELamellaStatus.NotExecuted:
             // A stored lamella position outranks a stored eucentric position, so a site with both
             // shows green.
             if( !cryoParameters.LamellaPosition.IsEmpty)
@@ -86,19 +86,19 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
                 IconTemplate = "stage_gray";
             }
             break;
-        case ELamellaStatus.Cut:
+        case ELamellaStatus.InProcess:
             IconTemplate = "stage_orange";
             break;
-        case ELamellaStatus.AtWorkingDistance:
+        case ELamellaStatus.Success:
             IconTemplate = "stage_green";
             break;
-        case ELamellaStatus.Invalid:
+        case ELamellaStatus.Failed:
             IconTemplate = "stage_red";
             break;
-        case ELamellaStatus.Undefined:
+        case ELamellaStatus.Inconsistent:
             IconTemplate = "stage_gray";
             break;
-        // Any status not listed above falls back to gray, as Undefined does.
+        // Any status not listed above falls back to gray, as Inconsistent does.
         default:
             IconTemplate = "stage_gray";
             break;

@@ -8,7 +8,6 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.ViewModels;
-using Maps.Common.Enums;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.Cryo.Manager;
 using Rendario.Applications.Perseus.Plugin.SEM.Interoperability;

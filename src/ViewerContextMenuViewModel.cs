@@ -6,7 +6,7 @@ using Maps.Common.VectorGraphics;
 using Maps.Logging;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using static Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.ViewModels;
 using Maps.Plugins.Interfaces.Services.DialogService;
 
