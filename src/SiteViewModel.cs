@@ -990,7 +990,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
         }
         public bool SetFailedEnabled
         {
-            private get
+            get
             {
                 return setFailedEnabled;
             }
