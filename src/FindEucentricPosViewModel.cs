@@ -182,8 +182,8 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
                 return;
             }
 
-            // Tilting stays disabled after a move; only a change of the lock state sets
-            // TiltEnabled again.
+            // Tilting stays disabled while the stage moves and is enabled again once the move is
+            // done, unless the system got locked meanwhile.
             TiltEnabled = false;
             // The stage move runs on a pool thread so the UI is not blocked; exceptions thrown
             // there are not caught here.
@@ -198,6 +198,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
                 {
                     CompensateTiltChange(previousTilt);
                 }
+                TiltEnabled = !systemLockService.IsLocked;
             });
         }
 
