@@ -1,0 +1,231 @@
+// Console host for the Cryo plug-in: it does the host application's part with the stand-ins from stubs/
+// and reads commands from standard input, one a line (see README.md).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Input;
+using Maps.Common.EventAggregatorTypes;
+using Maps.Common.Services;
+using Maps.Host;
+using Maps.Licensing.Interfaces;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Maps.Plugins.ViewModels.Messaging;
+using Rendario.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Plugin.Cryo;
+using Rendario.Applications.Perseus.Plugin.Cryo.ViewModels;
+using Rendario.Applications.Perseus.Plugin.SEM.Interoperability;
+using Color = System.Windows.Media.Color;
+
+namespace Cryo.Example
+{
+    internal static class Program
+    {
+        private static readonly SimulatedMicroscope microscope = new SimulatedMicroscope();
+        private static readonly DialogService dialogs = new DialogService(Console.Out);
+        private static readonly SystemLockService systemLock = new SystemLockService();
+        private static readonly LayersManagerService layers = new LayersManagerService();
+        private static readonly SelectionService selection = new SelectionService();
+        // The site panel and icon of each layer, built once by the layer's annotation manager.
+        private static readonly Dictionary<Guid, object[]> panels = new Dictionary<Guid, object[]>();
+        // Lines of these kinds still go to the host while a modal dialog is open.
+        private static readonly string[] hostCommands = { "dialog", "answer", "stage", "microscope", "lock" };
+        private static CryoPlugin plugin;
+        private static object dialog;
+
+        private static void Main(string[] args)
+        {
+            string folder = args.Length > 0 ? args[0] : Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var application = new ApplicationService { CurrentProject = new Project(folder) };
+            var events = new EventAggregator();
+            events.Subscribe(message =>
+            {
+                if (message is LeicaDataImportPrompt prompt)
+                {
+                    Console.WriteLine("LeicaDataImportPrompt: directory " + prompt.DefaultDirectory);
+                }
+            });
+            var locator = new ServiceLocator();
+            locator.Register<ISemManager>(microscope);
+            locator.Register<IDialogService>(dialogs);
+            locator.Register<IDialogFactoryService>(dialogs);
+            locator.Register<IApplicationService>(application);
+            locator.Register<ISystemLockService>(systemLock);
+            locator.Register<ILayersManagerService>(layers);
+            locator.Register<ISelectionService>(selection);
+            locator.Register<IDataStorageService>(new DataStorageService(application));
+            locator.Register<IDispatcherService>(new DispatcherService());
+            locator.Register<ILicenseService>(new LicenseService());
+            locator.Register<IEventAggregator>(events);
+            MapsServices.Locator = locator;
+            // A modal custom dialog takes the other lines until it closes itself or "close" is typed.
+            dialogs.CustomContentHandler = content =>
+            {
+                dialog = content;
+                string line;
+                while ((content as IClosing)?.IsClosing != true && (line = Console.ReadLine()) != null && line.Trim() != "close")
+                {
+                    Run(hostCommands.Contains(line.Split(' ')[0]) ? line : "dialog " + line);
+                }
+                dialog = null;
+            };
+            plugin = new CryoPlugin(locator);
+            Console.WriteLine("Plug-in '{0}' started; project folder {1}", plugin.Name, folder);
+
+            string command;
+            while ((command = Console.ReadLine()) != null && command.Trim() != "quit")
+            {
+                Run(command);
+            }
+        }
+
+        private static void Run(string line)
+        {
+            Console.WriteLine("> " + line);
+            string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string rest = string.Join(" ", words.Skip(2));
+            try
+            {
+                switch (words.FirstOrDefault())
+                {
+                    case null:
+                        break;
+                    case "answer":
+                        dialogs.Answer((MessageDialog.Result)Enum.Parse(typeof(MessageDialog.Result), words[1], true), rest.Length > 0 ? rest : null);
+                        break;
+                    case "select":
+                        selection.SelectLayer(layers.CreatedLayers[int.Parse(words[1]) - 1]);
+                        break;
+                    case "stage":
+                        double[] axes = words.Skip(1).Select(word => double.Parse(word, CultureInfo.InvariantCulture)).ToArray();
+                        microscope.Stage.MoveToMechanical(null, new Position(Length.FromMicrometers(axes[0] * 1000), Length.FromMicrometers(axes[1] * 1000), Length.FromMicrometers(axes[2] * 1000), Angle.FromDegrees(axes[3]), Angle.FromDegrees(axes[4])));
+                        break;
+                    case "microscope":
+                        microscope.IsConnected = words[1] == "connected";
+                        break;
+                    case "lock":
+                        systemLock.IsLocked = words[1] == "on";
+                        break;
+                    default:
+                        object target = Target(words[0]);
+                        if (words.Length == 1)
+                        {
+                            Print(target);
+                        }
+                        else
+                        {
+                            Use(target, words[1], words.Length > 2 ? rest : null);
+                        }
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("error: " + (e is TargetInvocationException ? e.InnerException : e).Message);
+            }
+            AwaitBackgroundWork();
+        }
+
+        private static object Target(string name)
+        {
+            switch (name)
+            {
+                case "menu": return plugin.MainMenu;
+                case "toolbar": return plugin.Toolbar;
+                case "settings": return plugin.MicroscopeSettings;
+                case "context": return plugin.ViewerContextMenu;
+                case "site": return SelectedPanels()[0];
+                case "icon": return SelectedPanels()[1];
+                case "dialog": return dialog ?? throw new InvalidOperationException("no dialog is open");
+            }
+            if (name.StartsWith("item"))
+            {
+                return ((SiteViewModel)SelectedPanels()[0]).TimelineItems[int.Parse(name.Substring(4)) - 1];
+            }
+            throw new ArgumentException("unknown target " + name);
+        }
+
+        private static object[] SelectedPanels()
+        {
+            var layer = selection.CurrentLayer as IAnnotationLayer ?? throw new InvalidOperationException("no site is selected");
+            if (!panels.TryGetValue(layer.Guid, out object[] panel))
+            {
+                panel = new[] { layer.AnnotationManager.CreateViewModel(layer), layer.AnnotationManager.CreateIconViewModel(layer) };
+                panels.Add(layer.Guid, panel);
+            }
+            return panel;
+        }
+
+        private static void Print(object target)
+        {
+            foreach (PropertyInfo property in target.GetType().GetProperties().Where(p => p.GetGetMethod() != null && p.GetIndexParameters().Length == 0))
+            {
+                object value = property.GetValue(target);
+                if (value is IEnumerable<SiteTimelineItemViewModel> items)
+                {
+                    Console.WriteLine(property.Name + ":");
+                    int n = 0;
+                    foreach (SiteTimelineItemViewModel item in items)
+                    {
+                        Console.WriteLine("  item{0}: {1}", ++n, string.Join(", ", item.GetType().GetProperties()
+                            .Where(p => p.PropertyType == typeof(string) || p.PropertyType == typeof(DateTime))
+                            .Select(p => p.Name + " = " + p.GetValue(item))));
+                    }
+                }
+                else if (value is ICommand command)
+                {
+                    Console.WriteLine("{0} = command, can execute {1}", property.Name, command.CanExecute(null));
+                }
+                else
+                {
+                    Console.WriteLine("{0} = {1}", property.Name, value is IEnumerable list && !(value is string) ? string.Join(", ", list.Cast<object>()) : value);
+                }
+            }
+        }
+
+        /// <summary>Executes a command, sets a property or calls a method without arguments.</summary>
+        private static void Use(object target, string member, string argument)
+        {
+            PropertyInfo property = target.GetType().GetProperty(member);
+            if (property != null && typeof(ICommand).IsAssignableFrom(property.PropertyType))
+            {
+                ((ICommand)property.GetValue(target)).Execute(argument);
+            }
+            else if (property != null)
+            {
+                MethodInfo setter = property.GetSetMethod() ?? throw new InvalidOperationException(member + " cannot be set");
+                setter.Invoke(target, new[] { property.PropertyType == typeof(Color) ? DialogService.ParseColor(argument) : Convert.ChangeType(argument, property.PropertyType, CultureInfo.InvariantCulture) });
+            }
+            else
+            {
+                MethodInfo method = target.GetType().GetMethod(member, Type.EmptyTypes) ?? throw new ArgumentException("unknown member " + member);
+                object result = method.Invoke(target, null);
+                if (result != null)
+                {
+                    Console.WriteLine("{0} = {1}", member, result);
+                }
+            }
+        }
+
+        /// <summary>Drives, tilts and GIS run on the thread pool: waits until it has been idle for a while.</summary>
+        private static void AwaitBackgroundWork()
+        {
+            ThreadPool.GetMaxThreads(out int maxWorkers, out int maxPorts);
+            for (int idle = 0; idle < 5;)
+            {
+                Thread.Sleep(20);
+                ThreadPool.GetAvailableThreads(out int workers, out int ports);
+                idle = workers == maxWorkers ? idle + 1 : 0;
+            }
+        }
+    }
+}
