@@ -4,21 +4,14 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Input;
 using Maps.Common.EventAggregatorTypes;
-using Maps.Common.Services;
 using Maps.Host;
-using Maps.Licensing.Interfaces;
 using Maps.Plugins.Interfaces;
-using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
-using Maps.Plugins.Interfaces.Services.DialogService;
-using Maps.Plugins.ViewModels.Messaging;
 using Rendario.Applications.Perseus.Base.Interfaces;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.Cryo;
@@ -30,45 +23,26 @@ namespace Cryo.Example
 {
     internal static class Program
     {
-        private static readonly SimulatedMicroscope microscope = new SimulatedMicroscope();
-        private static readonly DialogService dialogs = new DialogService(Console.Out);
-        private static readonly SystemLockService systemLock = new SystemLockService();
-        private static readonly LayersManagerService layers = new LayersManagerService();
-        private static readonly SelectionService selection = new SelectionService();
         // The site panel and icon of each layer, built once by the layer's annotation manager.
         private static readonly Dictionary<Guid, object[]> panels = new Dictionary<Guid, object[]>();
         // Lines of these kinds still go to the host while a modal dialog is open.
         private static readonly string[] hostCommands = { "dialog", "answer", "stage", "microscope", "lock" };
+        private static StandInHost host;
         private static CryoPlugin plugin;
         private static object dialog;
 
         private static void Main(string[] args)
         {
-            string folder = args.Length > 0 ? args[0] : Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-            var application = new ApplicationService { CurrentProject = new Project(folder) };
-            var events = new EventAggregator();
-            events.Subscribe(message =>
+            host = new StandInHost(args.FirstOrDefault(), Console.Out);
+            host.Events.Subscribe(message =>
             {
                 if (message is LeicaDataImportPrompt prompt)
                 {
                     Console.WriteLine("LeicaDataImportPrompt: directory " + prompt.DefaultDirectory);
                 }
             });
-            var locator = new ServiceLocator();
-            locator.Register<ISemManager>(microscope);
-            locator.Register<IDialogService>(dialogs);
-            locator.Register<IDialogFactoryService>(dialogs);
-            locator.Register<IApplicationService>(application);
-            locator.Register<ISystemLockService>(systemLock);
-            locator.Register<ILayersManagerService>(layers);
-            locator.Register<ISelectionService>(selection);
-            locator.Register<IDataStorageService>(new DataStorageService(application));
-            locator.Register<IDispatcherService>(new DispatcherService());
-            locator.Register<ILicenseService>(new LicenseService());
-            locator.Register<IEventAggregator>(events);
-            MapsServices.Locator = locator;
             // A modal custom dialog takes the other lines until it closes itself or "close" is typed.
-            dialogs.CustomContentHandler = content =>
+            host.Dialogs.CustomContentHandler = content =>
             {
                 dialog = content;
                 string line;
@@ -78,8 +52,8 @@ namespace Cryo.Example
                 }
                 dialog = null;
             };
-            plugin = new CryoPlugin(locator);
-            Console.WriteLine("Plug-in '{0}' started; project folder {1}", plugin.Name, folder);
+            plugin = new CryoPlugin(host.Locator);
+            Console.WriteLine("Plug-in '{0}' started; project folder {1}", plugin.Name, host.Application.CurrentProject.FileSystemLocation);
 
             string command;
             while ((command = Console.ReadLine()) != null && command.Trim() != "quit")
@@ -100,20 +74,20 @@ namespace Cryo.Example
                     case null:
                         break;
                     case "answer":
-                        dialogs.Answer((MessageDialog.Result)Enum.Parse(typeof(MessageDialog.Result), words[1], true), rest.Length > 0 ? rest : null);
+                        host.Dialogs.Answer((MessageDialog.Result)Enum.Parse(typeof(MessageDialog.Result), words[1], true), rest.Length > 0 ? rest : null);
                         break;
                     case "select":
-                        selection.SelectLayer(layers.CreatedLayers[int.Parse(words[1]) - 1]);
+                        host.Selection.SelectLayer(host.Layers.CreatedLayers[int.Parse(words[1]) - 1]);
                         break;
                     case "stage":
                         double[] axes = words.Skip(1).Select(word => double.Parse(word, CultureInfo.InvariantCulture)).ToArray();
-                        microscope.Stage.MoveToMechanical(null, new Position(Length.FromMicrometers(axes[0] * 1000), Length.FromMicrometers(axes[1] * 1000), Length.FromMicrometers(axes[2] * 1000), Angle.FromDegrees(axes[3]), Angle.FromDegrees(axes[4])));
+                        host.Microscope.Stage.MoveToMechanical(null, new Position(Length.FromMicrometers(axes[0] * 1000), Length.FromMicrometers(axes[1] * 1000), Length.FromMicrometers(axes[2] * 1000), Angle.FromDegrees(axes[3]), Angle.FromDegrees(axes[4])));
                         break;
                     case "microscope":
-                        microscope.IsConnected = words[1] == "connected";
+                        host.Microscope.IsConnected = words[1] == "connected";
                         break;
                     case "lock":
-                        systemLock.IsLocked = words[1] == "on";
+                        host.Lock.IsLocked = words[1] == "on";
                         break;
                     default:
                         object target = Target(words[0]);
@@ -156,7 +130,7 @@ namespace Cryo.Example
 
         private static object[] SelectedPanels()
         {
-            var layer = selection.CurrentLayer as IAnnotationLayer ?? throw new InvalidOperationException("no site is selected");
+            var layer = host.Selection.CurrentLayer as IAnnotationLayer ?? throw new InvalidOperationException("no site is selected");
             if (!panels.TryGetValue(layer.Guid, out object[] panel))
             {
                 panel = new[] { layer.AnnotationManager.CreateViewModel(layer), layer.AnnotationManager.CreateIconViewModel(layer) };

@@ -2,14 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Maps.Common.Services;
 using Maps.Host;
-using Maps.Licensing.Interfaces;
 using Maps.Plugins.Interfaces;
-using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService;
-using Maps.Plugins.Interfaces.Services.DialogService;
-using Maps.Plugins.ViewModels.Messaging;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.Cryo;
 using Rendario.Applications.Perseus.Plugin.Cryo.ViewModels;
@@ -21,39 +15,15 @@ using Xunit;
 namespace Cryo.Tests
 {
     /// <summary>Does the host's part for a test: the stand-ins, registered, and the plug-in on them.</summary>
-    internal class TestHost
+    internal class TestHost : StandInHost
     {
-        public readonly SimulatedMicroscope Microscope = new SimulatedMicroscope();
-        public readonly DialogService Dialogs = new DialogService(TextWriter.Null);
-        public readonly ApplicationService Application = new ApplicationService();
-        public readonly SystemLockService Lock = new SystemLockService();
-        public readonly LayersManagerService Layers = new LayersManagerService();
-        public readonly SelectionService Selection = new SelectionService();
-        public readonly EventAggregator Events = new EventAggregator();
         public readonly CryoPlugin Plugin;
         private int moves;
 
         public TestHost(bool withMicroscope = true, bool offlineViewer = false)
+            : base(null, TextWriter.Null, withMicroscope, offlineViewer)
         {
-            Application.CurrentProject = new Project(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName);
-            Application.IsOfflineViewer = offlineViewer;
-            var locator = new ServiceLocator();
-            if (withMicroscope)
-            {
-                locator.Register<ISemManager>(Microscope);
-            }
-            locator.Register<IDialogService>(Dialogs);
-            locator.Register<IDialogFactoryService>(Dialogs);
-            locator.Register<IApplicationService>(Application);
-            locator.Register<ISystemLockService>(Lock);
-            locator.Register<ILayersManagerService>(Layers);
-            locator.Register<ISelectionService>(Selection);
-            locator.Register<IDataStorageService>(new DataStorageService(Application));
-            locator.Register<IDispatcherService>(new DispatcherService());
-            locator.Register<ILicenseService>(new LicenseService());
-            locator.Register<IEventAggregator>(Events);
-            MapsServices.Locator = locator;
-            Plugin = new CryoPlugin(locator);
+            Plugin = new CryoPlugin(Locator);
             Stage.CurrentMechanicalPositionChanged += (sender, e) => Interlocked.Increment(ref moves);
         }
 
