@@ -27,12 +27,12 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo
             CryoSettings = new CryoSettings();
             ProjectSettingsHolder = new CryoProjectSettingsHolder { ProjectSettings = new CryoProjectSettings() };
             applicationService.CurrentProjectChanged += (sender, e) => ProjectSettingsHolder.ProjectSettings = new CryoProjectSettings();
-            SiteManager = new SiteManager(ProjectSettingsHolder, CryoSettings, semManager, applicationService, systemLockService, serviceLocator.GetService<IDataStorageService>(), dispatcherService, serviceLocator, this);
+            SiteManager siteManager = new SiteManager(ProjectSettingsHolder, CryoSettings, semManager, applicationService, systemLockService, serviceLocator.GetService<IDataStorageService>(), dispatcherService, serviceLocator, this);
 
             MainMenu = new MainMenuViewModel(CryoSettings, semManager, dialogService);
             Toolbar = new ToolbarViewModel(serviceLocator.GetService<IEventAggregator>(), serviceLocator.GetService<ILicenseService>(), CryoSettings, applicationService.IsOfflineViewer);
             MicroscopeSettings = new MicroscopeSettingsViewModel(CryoSettings, dialogService);
-            ViewerContextMenu = new ViewerContextMenuViewModel(applicationService, SiteManager, CryoSettings, serviceLocator.GetService<ILayersManagerService>(), serviceLocator.GetService<ISelectionService>(), dialogService, systemLockService, dispatcherService, semManager, ProjectSettingsHolder);
+            ViewerContextMenu = new ViewerContextMenuViewModel(applicationService, siteManager, CryoSettings, serviceLocator.GetService<ILayersManagerService>(), serviceLocator.GetService<ISelectionService>(), dialogService, systemLockService, dispatcherService, semManager, ProjectSettingsHolder);
         }
 
         public string Name => "Cryo";
@@ -40,8 +40,6 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo
         public CryoSettings CryoSettings { get; }
 
         public CryoProjectSettingsHolder ProjectSettingsHolder { get; }
-
-        public SiteManager SiteManager { get; }
 
         public MainMenuViewModel MainMenu { get; }
 
