@@ -66,14 +66,16 @@ namespace Cryo.Tests
         private static void Calculate(TestHost host, SiteViewModel site, int tiltMoves, Length yShift)
         {
             host.Dialogs.Answer(MessageDialog.Result.Ok);
+            int driven = host.Moves + 1;
             host.Dialogs.CustomContentHandler = content =>
             {
                 var dialog = (FindEucentricPosViewModel)content;
-                host.AwaitMoves(tiltMoves, () => dialog.TiltCommand.Execute("1"));
+                // The drive to the start position comes first.
+                Until(() => host.Moves >= driven);
+                host.AwaitMoves(tiltMoves, () => dialog.TiltCommand.Execute("1"), () => dialog.TiltEnabled);
                 host.Stage.MoveToMechanical(host, new Position(Y: host.Stage.CurrentMechanicalPosition.Y.Value + yShift));
                 dialog.CalculateEucentricCommand.Execute(null);
             };
-            // The drive to the start position comes first.
             host.AwaitMoves(1 + tiltMoves + 1, () => site.CalculateEucentricCommand.Execute(null));
         }
 

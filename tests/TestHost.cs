@@ -29,6 +29,9 @@ namespace Cryo.Tests
 
         public SimulatedStage Stage => Microscope.Stage;
 
+        /// <summary>How many times the stage has moved.</summary>
+        public int Moves => Volatile.Read(ref moves);
+
         public string LastShown => Dialogs.Shown.LastOrDefault(line => !line.StartsWith("  -> "));
 
         /// <summary>Places a site through the context menu and returns its panel.</summary>
@@ -62,9 +65,9 @@ namespace Cryo.Tests
         /// <summary>Runs the action and waits, with a time-out, for that many more stage moves and then for the condition.</summary>
         public void AwaitMoves(int moves, Action action, Func<bool> then = null)
         {
-            int target = this.moves + moves;
+            int target = Moves + moves;
             action();
-            Until(() => this.moves >= target && (then == null || then()));
+            Until(() => Moves >= target && (then == null || then()));
         }
 
         public static void Until(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(10)), "timed out");
