@@ -26,7 +26,7 @@ namespace Cryo.Example
         // The site panel and icon of each layer, built once by the layer's annotation manager.
         private static readonly Dictionary<Guid, object[]> panels = new Dictionary<Guid, object[]>();
         // Lines of these kinds still go to the host while a modal dialog is open.
-        private static readonly string[] hostCommands = { "dialog", "answer", "stage", "microscope", "lock" };
+        private static readonly string[] hostCommands = { "dialog", "answer", "stage", "microscope", "wd", "plane", "lock" };
         private static StandInHost host;
         private static CryoPlugin plugin;
         private static object dialog;
@@ -83,8 +83,22 @@ namespace Cryo.Example
                         double[] axes = words.Skip(1).Select(word => double.Parse(word, CultureInfo.InvariantCulture)).ToArray();
                         host.Microscope.Stage.MoveToMechanical(null, new Position(Length.FromMicrometers(axes[0] * 1000), Length.FromMicrometers(axes[1] * 1000), Length.FromMicrometers(axes[2] * 1000), Angle.FromDegrees(axes[3]), Angle.FromDegrees(axes[4])));
                         break;
+                    case "microscope" when words.Length == 1:
+                        Print(host.Microscope.Stage);
+                        foreach (string beam in new[] { "EBeam", "IBeam" })
+                        {
+                            Console.WriteLine("WD {0} = {1}", beam, host.Microscope.Stage.GetWD((SemBeamType)Enum.Parse(typeof(SemBeamType), beam)));
+                        }
+                        break;
                     case "microscope":
                         host.Microscope.IsConnected = words[1] == "connected";
+                        break;
+                    case "wd":
+                        host.Microscope.Stage.SetWD((SemBeamType)Enum.Parse(typeof(SemBeamType), words[1], true), Length.FromMicrometers(double.Parse(words[2], CultureInfo.InvariantCulture) * 1000));
+                        break;
+                    case "plane":
+                        host.Microscope.Stage.SamplePlaneTilt = Angle.FromDegrees(double.Parse(words[1], CultureInfo.InvariantCulture));
+                        host.Microscope.Stage.IsSamplePlaneSet = true;
                         break;
                     case "lock":
                         host.Lock.IsLocked = words[1] == "on";

@@ -119,6 +119,8 @@ namespace Maps.Host
         public Position Origin { get; set; }
         public System.Drawing.Color Color { get; set; }
         public IAnnotationManager AnnotationManager { get; }
+
+        public override string ToString() => Name + " at " + Origin + ", " + Color;
     }
 
     /// <summary>One root group; every created layer is kept in its group and in creation order.</summary>
