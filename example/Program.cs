@@ -41,6 +41,8 @@ namespace Cryo.Example
                     Console.WriteLine("LeicaDataImportPrompt: directory " + prompt.DefaultDirectory);
                 }
             });
+            // A message dialog or prompt with no answer queued waits for the next line; the host ends with the input.
+            host.Dialogs.ReadAnswer = () => Console.ReadLine() ?? End();
             // A modal custom dialog takes the other lines until it closes itself or "close" is typed.
             host.Dialogs.CustomContentHandler = content =>
             {
@@ -186,7 +188,17 @@ namespace Cryo.Example
             PropertyInfo property = target.GetType().GetProperty(member);
             if (property != null && typeof(ICommand).IsAssignableFrom(property.PropertyType))
             {
-                ((ICommand)property.GetValue(target)).Execute(argument);
+                // As the view does, a command is pressed only while it and its button are enabled.
+                var command = (ICommand)property.GetValue(target);
+                string name = member.EndsWith("Command") ? member.Substring(0, member.Length - "Command".Length) : member;
+                if (!command.CanExecute(argument) || new[] { name + "Enabled", "Is" + name + "Enabled", name + "CommandEnabled" }
+                    .Select(enabled => target.GetType().GetProperty(enabled))
+                    .Any(enabled => enabled?.PropertyType == typeof(bool) && !(bool)enabled.GetValue(target)))
+                {
+                    Console.WriteLine(member + " is disabled");
+                    return;
+                }
+                command.Execute(argument);
             }
             else if (property != null)
             {
@@ -202,6 +214,13 @@ namespace Cryo.Example
                     Console.WriteLine("{0} = {1}", member, result);
                 }
             }
+        }
+
+        private static string End()
+        {
+            Console.WriteLine("end of input while a dialog waits for its answer");
+            Environment.Exit(0);
+            return null;
         }
 
         /// <summary>Drives, tilts and GIS run on the thread pool: waits until it has been idle for a while.</summary>

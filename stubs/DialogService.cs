@@ -1,9 +1,10 @@
 // Stand-in for the host application's dialogs: it prints every message and prompt, keeps them in a list,
-// and answers from a queue that the host fills (Cancel, or No for Yes/No, when nothing is queued).
+// and answers from a queue that the host fills, else from ReadAnswer (else Cancel, or No for Yes/No).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.Interfaces.Services.DialogService;
@@ -35,6 +36,9 @@ namespace Maps.Host
                 answers.Enqueue(new KeyValuePair<MessageDialog.Result, string>(result, text));
             }
         }
+
+        /// <summary>Where no answer is queued, gives the user's answer as a line "ok|cancel|yes|no [text]".</summary>
+        public Func<string> ReadAnswer { get; set; }
 
         public static Color ParseColor(string text)
         {
@@ -105,10 +109,21 @@ namespace Maps.Host
             lock (answers)
             {
                 Show(line);
-                var answer = answers.Count > 0 ? answers.Dequeue() : new KeyValuePair<MessageDialog.Result, string>(unanswered, null);
+                var answer = answers.Count > 0 ? answers.Dequeue() : ReadAnswer == null ? new KeyValuePair<MessageDialog.Result, string>(unanswered, null) : ParseAnswer(ReadAnswer(), unanswered);
                 Show("  -> " + answer.Key + (answer.Value == null ? "" : " " + answer.Value));
                 return answer;
             }
+        }
+
+        /// <summary>A line that does not start with ok, cancel, yes or no counts as unanswered.</summary>
+        private static KeyValuePair<MessageDialog.Result, string> ParseAnswer(string line, MessageDialog.Result unanswered)
+        {
+            string[] words = line.Trim().Split(new[] { ' ' }, 2);
+            if (!new[] { "ok", "cancel", "yes", "no" }.Contains(words[0].ToLowerInvariant()))
+            {
+                return new KeyValuePair<MessageDialog.Result, string>(unanswered, null);
+            }
+            return new KeyValuePair<MessageDialog.Result, string>((MessageDialog.Result)Enum.Parse(typeof(MessageDialog.Result), words[0], true), words.Length > 1 ? words[1].Trim() : null);
         }
 
         private class ProgressDialog : IProgressDialog

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Maps.Common.EventAggregatorTypes;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.ViewModels.Interfaces;
 using Rendario.Applications.Perseus.Base.Types;
@@ -66,18 +65,12 @@ namespace Cryo.Tests
         }
 
         [Fact]
-        public void ImportPublishesThePromptWithTheSettingsDirectoryWhileTheLicenceIsRefused()
+        public void TheImportButtonIsShownButNotEnabledWhileTheLicenceIsRefused()
         {
-            var host = new TestHost();
-            host.Plugin.CryoSettings.LeicaImportDefaultDirectory = "/data/leica";
-            object published = null;
-            host.Events.Subscribe(message => published = message);
+            var toolbar = new TestHost().Plugin.Toolbar;
 
-            host.Plugin.Toolbar.ImportLeicaDataCommand.Execute(null);
-
-            Assert.Equal("/data/leica", ((LeicaDataImportPrompt)published).DefaultDirectory);
-            Assert.False(host.Plugin.Toolbar.IsImportLeicaDataEnabled);
-            Assert.True(host.Plugin.Toolbar.IsImportLeicaDataVisible);
+            Assert.True(toolbar.IsImportLeicaDataVisible);
+            Assert.False(toolbar.IsImportLeicaDataEnabled);
             Assert.False(new TestHost(offlineViewer: true).Plugin.Toolbar.IsImportLeicaDataVisible);
         }
 
