@@ -65,8 +65,6 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             if (semManager != null)
             {
                 semManager.IsConnectedChanged += SemManager_IsConnectedChanged;
-                // This initial state does not consider the project lock. The lock is only applied
-                // once UpdateState runs after one of the events.
                 SiteOnFOVCommand.SetCanExecute(
                     semManager.IsConnected
                     && !systemLockService.IsLocked
@@ -76,6 +74,8 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             {
                 SiteOnFOVCommand.SetCanExecute(false);
             }
+            // The project lock joins the initial state here, as it does after every event.
+            UpdateState();
         }
 
         private void CryoProjectSettingsHolder_ProjectSettingsChanged(object sender, EventArgs e)
@@ -319,9 +319,8 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
                         // float.Parse uses the current culture, so the decimal separator must
                         // match the one used when the string was built.
                         result.MouseClickLocation = new Types.PointD(float.Parse(chunks[0]), float.Parse(chunks[1]));
+                        return result;
                     }
-
-                    return result;
                 }
                 catch (FormatException)
                 {

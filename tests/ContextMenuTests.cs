@@ -33,10 +33,13 @@ namespace Cryo.Tests
         {
             var host = new TestHost();
 
-            host.Plugin.ViewerContextMenu.SiteHereCommand.Execute("x;y");
+            foreach (string click in new[] { "x;y", "0.001" })
+            {
+                host.Plugin.ViewerContextMenu.SiteHereCommand.Execute(click);
 
-            Assert.Equal("Unexpected error: Cannot calculate stage coordinates for given position.", host.LastShown);
-            Assert.Empty(host.Layers.CreatedLayers);
+                Assert.Equal("Unexpected error: Cannot calculate stage coordinates for given position.", host.LastShown);
+                Assert.Empty(host.Layers.CreatedLayers);
+            }
         }
 
         [Fact]
