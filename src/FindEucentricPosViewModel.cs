@@ -112,22 +112,26 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
 
             // otherwise, calculate enabled iff current tilt differs from the first added pos by more than one degree
             bool calc = false;
-            if (stageStates.Count > 0)
+            // Start clears and refills the list on the UI thread, so it is read under its lock.
+            lock (stageStates)
             {
-                if (stageStates[0].MechanicalPosition.AT.HasValue)
+                if (stageStates.Count > 0)
                 {
-                    if (this.semManager.Stage.CurrentMechanicalPosition.AT.HasValue)
+                    if (stageStates[0].MechanicalPosition.AT.HasValue)
                     {
-                        double tiltDifference = Math.Abs(semManager.Stage.CurrentMechanicalPosition.AT.Value.Degrees - stageStates[0].MechanicalPosition.AT.Value.Degrees);
-                        // Requiring more than one degree of tilt difference keeps the calculation
-                        // from running on states that differ only by noise; e.g. start at 0 and
-                        // now at 0.8 degrees keeps it disabled, while 2 degrees enables it.
-                        if (tiltDifference > 1.0)
+                        if (this.semManager.Stage.CurrentMechanicalPosition.AT.HasValue)
                         {
-                            calc = true;
+                            double tiltDifference = Math.Abs(semManager.Stage.CurrentMechanicalPosition.AT.Value.Degrees - stageStates[0].MechanicalPosition.AT.Value.Degrees);
+                            // Requiring more than one degree of tilt difference keeps the calculation
+                            // from running on states that differ only by noise; e.g. start at 0 and
+                            // now at 0.8 degrees keeps it disabled, while 2 degrees enables it.
+                            if (tiltDifference > 1.0)
+                            {
+                                calc = true;
+                            }
                         }
-                    }
 
+                    }
                 }
             }
             CalculateEnabled = calc;
@@ -140,8 +144,11 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
         private void Start()
         {
             EucentricPositionSet = false;
-            stageStates.Clear();
-            AddStagePosToCalculation();
+            lock (stageStates)
+            {
+                stageStates.Clear();
+                AddStagePosToCalculation();
+            }
         }
 
         private void AddStagePosToCalculation()
@@ -185,18 +192,26 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             // Tilting stays disabled while the stage moves and is enabled again once the move is
             // done, unless the system got locked meanwhile.
             TiltEnabled = false;
-            // The stage move runs on a pool thread so the UI is not blocked; exceptions thrown
-            // there are not caught here.
+            // The stage move runs on a pool thread so the UI is not blocked; a failed move is
+            // logged and shown there.
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                // move the stage to new tilt
-                double previousTilt = semManager.Stage.CurrentMechanicalPosition.AT.Value.Degrees;
-                semManager.Stage.MoveToMechanical(this, new Position(AT: Angle.FromDegrees(previousTilt + difference)));
-                // Compensation reads the tilt after the move, so it corrects for the tilt actually
-                // reached, not the requested one.
-                if (useTiltCompensation)
+                try
                 {
-                    CompensateTiltChange(previousTilt);
+                    // move the stage to new tilt
+                    double previousTilt = semManager.Stage.CurrentMechanicalPosition.AT.Value.Degrees;
+                    semManager.Stage.MoveToMechanical(this, new Position(AT: Angle.FromDegrees(previousTilt + difference)));
+                    // Compensation reads the tilt after the move, so it corrects for the tilt actually
+                    // reached, not the requested one.
+                    if (useTiltCompensation)
+                    {
+                        CompensateTiltChange(previousTilt);
+                    }
+                }
+                catch (Exception exc)
+                {
+                    Log.WriteException("Exception thrown during stage tilt.", "Developer2", "FindEucentricPosViewModel", exc);
+                    dialogService.ShowMessage("Error", "Cannot tilt stage.", MessageDialog.ButtonPreset.Ok, MessageDialog.DialogIcon.Error);
                 }
                 TiltEnabled = !systemLockService.IsLocked;
             });

@@ -725,15 +725,17 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
         {
             System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
-                Position eucentricPosition = new Position(
-                    cryoParameters.EucentricPosition.X,
-                    cryoParameters.EucentricPosition.Y,
-                    cryoParameters.EucentricPosition.Z,
-                    cryoParameters.EucentricPosition.R,
-                    semManager.Stage.CurrentMechanicalPosition.AT,
-                    null);
+                // Until the current tilt is read, a failure names the stored position.
+                Position eucentricPosition = cryoParameters.EucentricPosition;
                 try
                 {
+                    eucentricPosition = new Position(
+                        cryoParameters.EucentricPosition.X,
+                        cryoParameters.EucentricPosition.Y,
+                        cryoParameters.EucentricPosition.Z,
+                        cryoParameters.EucentricPosition.R,
+                        semManager.Stage.CurrentMechanicalPosition.AT,
+                        null);
                     semManager.Stage.MoveToMechanical(this, eucentricPosition);
                     if (cryoParameters.EucentricWD != Length.Empty)
                     {

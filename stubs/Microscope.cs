@@ -92,7 +92,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Interoperability
 
         public event EventHandler<StagePositionChangedEventArgs> CurrentMechanicalPositionChanged;
 
-        public Position CurrentMechanicalPosition { get; private set; } = new Position(Length.FromMeters(0), Length.FromMeters(0), Length.FromMeters(0), Angle.FromDegrees(0), Angle.FromDegrees(0));
+        private Position currentMechanicalPosition = new Position(Length.FromMeters(0), Length.FromMeters(0), Length.FromMeters(0), Angle.FromDegrees(0), Angle.FromDegrees(0));
+
+        /// <summary>Reading it asks the microscope, so it throws while the microscope is disconnected.</summary>
+        public Position CurrentMechanicalPosition
+        {
+            get
+            {
+                ThrowIfDisconnected();
+                return currentMechanicalPosition;
+            }
+            private set { currentMechanicalPosition = value; }
+        }
         public StageCalculator StageCalculator { get; }
         public Length EucentricWD { get; set; } = Length.FromMicrometers(7000);
         public bool IsCoordinateSystemLinkAgnostic { get; set; }

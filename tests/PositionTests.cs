@@ -60,6 +60,11 @@ namespace Cryo.Tests
             host.Stage.SetWD(SemBeamType.EBeam, Mm(7));
             host.AwaitMoves(1, () => site.DriveToEucentricCommand.Execute(null), () => host.Stage.GetWD(SemBeamType.EBeam) == Mm(6.5));
             Assert.Equal(new Position(Mm(1), Mm(2), Mm(3), Deg(4), Deg(20)), host.Stage.CurrentMechanicalPosition);
+
+            // The connection drops before the drive reads the current tilt.
+            host.Microscope.IsConnected = false;
+            site.DriveToEucentricCommand.Execute(null);
+            Until(() => host.LastShown == "Critical 'Error': Cannot move stage to " + site.EucentricPosition);
         }
 
         /// <summary>Answers OK to the centring; in the dialog, tilts by one step, re-centres Y and calculates.</summary>
@@ -112,7 +117,7 @@ namespace Cryo.Tests
         }
 
         [Fact]
-        public void EucentricDialogEnablesCalculationPastOneDegreeAndNeverWhileLocked()
+        public void EucentricDialogEnablesCalculationPastOneDegreeNeverWhileLockedAndTiltsAgainAfterARefusal()
         {
             var host = new TestHost();
             var site = host.PlaceSite();
@@ -130,6 +135,12 @@ namespace Cryo.Tests
                 Assert.False(dialog.TiltEnabled);
                 host.Lock.IsLocked = false;
                 Assert.True(dialog.CalculateEnabled);
+
+                host.Stage.MoveToMechanical(this, new Position(Z: Mm(11), AT: Deg(25)));
+                dialog.TiltCommand.Execute("1");
+                Until(() => dialog.TiltEnabled);
+                Assert.Equal("Error 'Error': Cannot tilt stage.", host.LastShown);
+                Assert.Equal(Deg(25), host.Stage.CurrentMechanicalPosition.AT);
             };
 
             host.AwaitMoves(1, () => site.CalculateEucentricCommand.Execute(null));
