@@ -55,14 +55,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Interoperability
 
         public event EventHandler IsConnectedChanged;
 
-        public Position CurrentStagePosition
-        {
-            get
-            {
-                Stage.ThrowIfDisconnected();
-                return Stage.CurrentMechanicalPosition;
-            }
-        }
+        public Position CurrentStagePosition => Stage.CurrentMechanicalPosition;
 
         // Stage and mechanical coordinates coincide in the simulation.
         public void MoveTo(object sender, Position stagePosition) => Stage.MoveToMechanical(sender, stagePosition);
