@@ -231,10 +231,10 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             double wd = semManager.Stage.GetWD(SemBeamType.ELECTRON).Micrometers;
             double wdEucentric = semManager.Stage.EucentricWD.Micrometers;
 
-            double ex = Math.Sin(deltaTiltInRad) * (wd - wdEucentric);
-            double ey = (Math.Cos(deltaTiltInRad) - 1) * (wd - wdEucentric);
+            double shiftY = Math.Sin(deltaTiltInRad) * (wd - wdEucentric);
+            double shiftZ = (Math.Cos(deltaTiltInRad) - 1) * (wd - wdEucentric);
 
-            semManager.Stage.MoveByInWorld(this, new Position(X: Length.FromMicrometers(0), Y: Length.FromMicrometers(ex), Z: Length.FromMicrometers(ey)));
+            semManager.Stage.MoveByInWorld(this, new Position(X: Length.FromMicrometers(0), Y: Length.FromMicrometers(shiftY), Z: Length.FromMicrometers(shiftZ)));
         }
 
         #endregion

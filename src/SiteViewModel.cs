@@ -115,7 +115,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             // before using it.
             if (this.semManager != null)
             {
-                semManager.IsConnectedChanged += XtMicroscopeManager_IsConnectedChanged;
+                semManager.IsConnectedChanged += SemManager_IsConnectedChanged;
             }
 
             cryoParameters.TimelineItems.CollectionChanged += TimelineItems_CollectionChanged;
@@ -173,7 +173,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             }
         }
 
-        private void XtMicroscopeManager_IsConnectedChanged(object sender, EventArgs e)
+        private void SemManager_IsConnectedChanged(object sender, EventArgs e)
         {
             UpdateState();
         }
@@ -592,7 +592,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
                     // free of tilt.
                     EucentricPosition = new Position(viewmodel.EucentricPosition.X, viewmodel.EucentricPosition.Y, viewmodel.EucentricPosition.Z, viewmodel.EucentricPosition.R, null, null);
 
-                    Position mechanicalPos = semManager.Stage.MechanicalToStage(EucentricPosition);
+                    Position stagePos = semManager.Stage.MechanicalToStage(EucentricPosition);
                     Length mappingZ;
                     if (pos.Z.HasValue)
                     {
@@ -606,7 +606,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
                     // Working distance follows the Z shift: the sample moved by (start Z − new Z),
                     // and the working distance changes by the same amount. Example: wd 7 mm, start
                     // Z 10 mm, new Z 9.6 mm gives 7.4 mm.
-                    Length newWd = wd + mappingZ - mechanicalPos.Z.Value;
+                    Length newWd = wd + mappingZ - stagePos.Z.Value;
                     // +-1 mm racionality check
                     if (newWd < semManager.Stage.EucentricWD - Length.FromMicrometers(1000))
                     {
