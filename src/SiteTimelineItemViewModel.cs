@@ -50,7 +50,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             {
                 if (actionCommand == null)
                 {
-                    actionCommand = new RelayCommand((param => OnAction()));
+                    actionCommand = new RelayCommand(param => OnAction());
                     actionCommand.SetCanExecute(ActionCommandEnabled);
 
                 }
@@ -71,7 +71,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
                 if (actionCommandEnabled != value)
                 {
                     actionCommandEnabled = value;
-                    ((ActionCommand as RelayCommand)).SetCanExecute(value);
+                    (ActionCommand as RelayCommand).SetCanExecute(value);
                     OnPropertyChanged("ActionCommandEnabled");
                 }
             }
@@ -101,7 +101,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             {
                 if (this.deleteCommand == null)
                 {
-                    this.deleteCommand = new RelayCommand((param => OnDelete()));
+                    this.deleteCommand = new RelayCommand(param => OnDelete());
                     this.deleteCommand.SetCanExecute(true); // always delete button is enabled
                 }
                 return this.deleteCommand;

@@ -155,8 +155,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
                     var r = stagePosition.R;
                     if (r != null)
                     {
-                        var angleTmp = r;
-                        angle = angleTmp.Value;
+                        angle = r.Value;
                     }
                 }
 
