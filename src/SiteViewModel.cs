@@ -607,7 +607,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
                     // and the working distance changes by the same amount. Example: wd 7 mm, start
                     // Z 10 mm, new Z 9.6 mm gives 7.4 mm.
                     Length newWd = wd + mappingZ - stagePos.Z.Value;
-                    // +-1 mm racionality check
+                    // +-1 mm rationality check
                     if (newWd < semManager.Stage.EucentricWD - Length.FromMicrometers(1000))
                     {
                         newWd = semManager.Stage.EucentricWD - Length.FromMicrometers(1000);
@@ -671,7 +671,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             // Stored in mechanical coordinates without tilt, matching the form the calculation
             // stores.
             EucentricPosition = new Position(pos.X, pos.Y, pos.Z, pos.R, null, null);
-            // WD shoulf be taken from current position
+            // WD should be taken from current position
             cryoParameters.EucentricWD = semManager.Stage.GetWD(SemBeamType.EBeam);
         }
 
@@ -1189,7 +1189,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             FilePromptResults result = dlgService.PromptForOpenFile("Select file to attach", "", "", "All Files (*.*)|*.*", "");
             if (result.Result == MessageDialog.Result.Success)
             {
-                // !!! Atacge only files pinned to annotation layer!
+                // !!! Attach only files pinned to annotation layer!
                 // (c.f. CreateEditAnnotationViewModel _AttachFileCommandMethod)
                 IDataStoreResult dataRes = dataStorageService.StoreFileForLayer(result.SelectedFilename, annotationLayer.Guid, pluginDescriptor, false);
                 if (dataRes != null)

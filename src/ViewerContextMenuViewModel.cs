@@ -54,7 +54,7 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             this.semManager = semManager;
             this.cryoProjectSettingsHolder = cryoProjectSettingsHolder;
 
-            // These subscriptions are never removed in the shown code, so the services keep this
+            // These subscriptions are never removed, so the services keep this
             // instance reachable for as long as they live.
             systemLockService.IsLockedChanged += SystemLockService_IsLockedChanged;
             applicationService.CurrentProjectChanged += ApplicationService_CurrentProjectChanged;
