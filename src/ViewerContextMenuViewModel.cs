@@ -60,21 +60,13 @@ namespace Rendario.Applications.Perseus.Plugin.Cryo.ViewModels
             applicationService.CurrentProjectChanged += ApplicationService_CurrentProjectChanged;
             cryoProjectSettingsHolder.ProjectSettingsChanged += CryoProjectSettingsHolder_ProjectSettingsChanged;
 
-            // Without a SEM manager, placing a site at the stage position can never be enabled.
-            // UpdateState keeps the same null check.
+            // Without a SEM manager, placing a site at the stage position can never be enabled;
+            // UpdateState checks for it.
             if (semManager != null)
             {
                 semManager.IsConnectedChanged += SemManager_IsConnectedChanged;
-                SiteOnFOVCommand.SetCanExecute(
-                    semManager.IsConnected
-                    && !systemLockService.IsLocked
-                );
             }
-            else
-            {
-                SiteOnFOVCommand.SetCanExecute(false);
-            }
-            // The project lock joins the initial state here, as it does after every event.
+            // The initial state, project lock included, follows the same rule as after every event.
             UpdateState();
         }
 
