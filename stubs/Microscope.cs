@@ -111,7 +111,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Interoperability
 
         public void MoveToMechanical(object sender, Position target)
         {
-            ThrowIfDisconnected();
+            // Reading the current position refuses the move while disconnected.
             lock (constraints)
             {
                 Position current = CurrentMechanicalPosition;
@@ -147,7 +147,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Interoperability
             IsZWDLinked = true;
         }
 
-        internal void ThrowIfDisconnected()
+        private void ThrowIfDisconnected()
         {
             if (!microscope.IsConnected)
             {
